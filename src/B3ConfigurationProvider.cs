@@ -80,6 +80,11 @@ public class B3ConfigurationProvider : ConfigurationProvider, IDisposable
             _currentETag = result.ETag;
             OnReload();
         }
+        catch (Exception)
+        {
+            // A poll that throws, or a tick that runs after Dispose, is skipped; an exception must
+            // not escape the timer callback.
+        }
         finally
         {
             // Reset in finally so an exception from flattening does not block every later poll.

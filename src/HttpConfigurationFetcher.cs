@@ -33,7 +33,7 @@ public class HttpConfigurationFetcher : IConfigurationFetcher
 
             // Sending the stored ETag lets the server answer 304 when nothing has changed.
             if (!string.IsNullOrEmpty(currentETag))
-                request.Headers.IfNoneMatch.Add(new EntityTagHeaderValue(currentETag));
+                request.Headers.IfNoneMatch.Add(EntityTagHeaderValue.Parse(currentETag));
 
             if (_options.BearerTokenProvider is not null)
             {

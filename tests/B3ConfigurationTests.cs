@@ -41,7 +41,7 @@ public class B3ConfigurationTests
     {
         var response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
         if (etag is not null)
-            response.Headers.ETag = new(etag);
+            response.Headers.TryAddWithoutValidation("ETag", etag);
         return response;
     }
 
@@ -128,7 +128,7 @@ public class B3ConfigurationTests
         Assert.Equal("db", configuration["Database:ConnectionString"]);
         Assert.Equal(0, reloads);
 
-        _server.Respond = () => Json("""{"appCode":"Shop","sections":{"Cache":{"Ttl":30}}}""", "\"v2\"");
+        _server.Respond = () => Json("""{"appCode":"Shop","sections":{"Cache":{"Ttl":30}}}""", "W/\"v2\"");
         Poll(configuration);
         Assert.Equal(1, reloads);
         Assert.Equal("30", configuration["Cache:Ttl"]);
@@ -136,9 +136,13 @@ public class B3ConfigurationTests
 
         _server.Respond = () => Status(HttpStatusCode.InternalServerError);
         Poll(configuration);
-        Assert.Equal("\"v2\"", _server.Requests[3].Request.Headers.IfNoneMatch.Single().ToString());
+        Assert.Equal("W/\"v2\"", _server.Requests[3].Request.Headers.IfNoneMatch.Single().ToString());
         Assert.Equal("30", configuration["Cache:Ttl"]);
         Assert.Equal(1, reloads);
+
+        var disposed = Build(o => o.FailOnInitialLoadError = false);
+        disposed.Dispose();
+        Poll(disposed);
     }
 
     [Fact]
