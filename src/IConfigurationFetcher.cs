@@ -1,7 +1,7 @@
 namespace B3.Configuration.Client;
 
 /// <summary>
-/// The provider does not catch exceptions from Fetch, so errors should come back as Failed.
+/// Load does not catch exceptions from Fetch, so errors should come back as Failed.
 /// </summary>
 public interface IConfigurationFetcher
 {
